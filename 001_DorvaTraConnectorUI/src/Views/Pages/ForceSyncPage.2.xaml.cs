@@ -1,0 +1,36 @@
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using DorvaTra.Connector.UI.ViewModels;
+
+namespace DorvaTra.Connector.UI.Views.Pages;
+
+public partial class ForceSyncPage : UserControl
+{
+    public ForceSyncPage()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// The DataContext is taken when the page loads, not in the constructor, and is left unchanged
+    /// if the main window has no MainWindowViewModel.
+    /// </summary>
+    private void ForceSyncPage_Loaded(object sender, RoutedEventArgs e)
+    {
+        var mainVm = Application.Current.MainWindow?.DataContext as MainWindowViewModel;
+        if (mainVm != null)
+        {
+            // On partage le même ViewModel que la fenêtre principale.
+            this.DataContext = mainVm;
+
+            // Auto-sélection de la première base si aucune n'est sélectionnée.
+            if (mainVm.SelectedDatabase == null && mainVm.Databases.Any())
+            {
+                // Selects the first database only when none is selected and the list is not empty,
+                // so an existing choice is kept.
+                mainVm.SelectedDatabase = mainVm.Databases.First();
+            }
+        }
+    }
+}
