@@ -4,7 +4,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
 
-namespace DorvaTra.Connector.Core.Services
+namespace DorvaTra.Connector.Core.Batigest
 {
     public static class BcdExportFile
     {
