@@ -243,7 +243,7 @@ public class ImageSyncService
         }
 
         ImageConversionResult converted =
-            await _converter.ConvertAsync(logoPath, transcodeLocally: true, cancellationToken);
+            await _converter.ConvertAsync(logoPath, lossless: true, cancellationToken);
         Trace(progress, converted.WasConverted
             ? $"Logo : converti en WebP, {converted.SourceBytes:N0} -> {converted.SentBytes:N0} octets."
             : $"Logo : conversion locale non retenue, le fichier part tel quel ({converted.SentBytes:N0} octets).");
@@ -572,7 +572,7 @@ public class ImageSyncService
         // Article photos are not transcoded locally, so the server may convert them; only the logo
         // asks for local conversion.
         ImageConversionResult converted =
-            await _converter.ConvertAsync(imagePath, transcodeLocally: false, cancellationToken);
+            await _converter.ConvertAsync(imagePath, lossless: false, cancellationToken);
         try
         {
             (bool success, ConnectorImageUploadResult? uploaded, string? warn) = await _apiService.UploadImageAsync(company.SyncToken, machineUuid, code,
