@@ -413,7 +413,7 @@ public partial class SyncService
 
     // Per-DB+table consecutive MSSQL-bootstrap failures, plus the last failure time used to enforce
     // the BootstrapRetryDelay back-off window.
-    private static readonly ConcurrentDictionary<string, (int Failures, DateTime LastFailureUtc)> _bootstrapFailures = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly ConcurrentDictionary<string, (int CatalogVersion, DateTime FailedAtUtc)> _bootstrapFailures = new(StringComparer.OrdinalIgnoreCase);
     private static readonly TimeSpan BootstrapRetryDelay = TimeSpan.FromHours(1);
 
     private static readonly ConcurrentDictionary<string, HashSet<string>> _batigestTables = new(StringComparer.OrdinalIgnoreCase);
