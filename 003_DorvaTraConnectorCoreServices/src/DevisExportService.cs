@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using DorvaTra.Connector.Core.Batigest;
-using DorvaTra.Connector.Core.Contracts;
 using Microsoft.Extensions.Logging;
 using MySql.Data.MySqlClient;
 
