@@ -18,6 +18,8 @@ public class AppSettings
     public string GlobalDbUser { get; set; } = string.Empty;
     public string GlobalDbPassword { get; set; } = string.Empty;
     public string ApiUrl { get; set; } = string.Empty;
+    /// <summary>Adresse de la plateforme DorvaTra, que ApiService et la mise à jour appellent.</summary>
+    public string PlatformUrl { get; set; } = "https://app.dorvatra.com";
 
     public List<CompanyConfig> Companies { get; set; } = new();
     public int MaxDatabases { get; set; }
