@@ -76,9 +76,18 @@ public class Program
                     services.AddSingleton<SystemInfoService>();
                     services.AddSingleton<ApiService>();
                     services.AddSingleton<WindowsServiceManager>();
+                    services.AddSingleton<SageLicenseReaderService>();
+                    services.AddSingleton<ISageLicenseReaderService>(sp => sp.GetRequiredService<SageLicenseReaderService>());
+                    services.AddSingleton<LegacyMigrationService>();
+                    services.AddSingleton<ImageConversionService>();
+                    services.AddSingleton<ImageSyncService>();
+                    services.AddSingleton<SyncCatalogService>();
+                    services.AddSingleton<DevisExportService>();
+                    services.AddSingleton<MaintenanceService>();
                     services.AddTransient<SyncService>();
                     services.AddSingleton<UpdaterService>();
                     services.AddHostedService<Worker>();
+                    services.AddHostedService<MaintenanceWorker>();
                 })
                 .Build();
 

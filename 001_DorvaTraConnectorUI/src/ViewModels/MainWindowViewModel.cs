@@ -790,7 +790,7 @@ namespace DorvaTra.Connector.UI.ViewModels
             {
                 try
                 {
-                    if (await _legacyMigrationService.TryMigrateAsync(_settings, silent: true))
+                    if (await _legacyMigrationService.TryMigrateAsync(_settings, save: true))
                         RefreshCompaniesFromSettings();
                 }
                 catch (Exception ex)

@@ -21,8 +21,10 @@ public class DatabaseConfig
             || host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase);
     }
 
-    public string ToConnectionString()
+    /// <param name="server">Autre serveur à essayer sans modifier la configuration ; par défaut <see cref="Server"/>.</param>
+    public string ToConnectionString(string? server = null)
     {
+        server ??= Server;
         var builder = new SqlConnectionStringBuilder
         {
             InitialCatalog = Name,
@@ -30,7 +32,7 @@ public class DatabaseConfig
         };
 
         // Une instance nommée se résout sans port ; sinon le port est donné.
-        builder.DataSource = Server.Contains('\\') ? Server : $"{Server},{Port}";
+        builder.DataSource = server.Contains('\\') ? server : $"{server},{Port}";
 
         if (ConnectionType == "1")
         {

@@ -1,5 +1,5 @@
 /*
- * Asks a fixed update endpoint whether a newer build exists. If so, it downloads the installer to
+ * Asks the platform's update endpoint (PlatformUrl in the settings) whether a newer build exists. If so, it downloads the installer to
  * the temp folder, checks its SHA-256 against the value in the reply and starts it silently.
  * CheckAndApplyUpdateAsync posts the version and token and reads the JSON reply.
  * DownloadAndLaunchAsync places the file, downloads it, then calls VerifyFileHash and
@@ -12,6 +12,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Threading.Tasks;
+using DorvaTra.Connector.Core.Services;
 using Microsoft.Extensions.Logging;
 using Polly;
 using Polly.Retry;
@@ -23,13 +24,15 @@ namespace DorvaTra.Connector.Service
         private readonly HttpClient _httpClient;
         private readonly ILogger<UpdaterService> _logger;
         private readonly AsyncRetryPolicy<HttpResponseMessage> _retryPolicy;
+        private readonly ConfigService _configService;
 
-        // URL du serveur de mise à jour
-        private const string ApiCheckUrl = "https://app.connector-platform.example/api/auth/api_connector_workers.php?action=update_check";
+        // Chemin de la vérification de mise à jour sur la plateforme
+        private const string ApiCheckPath = "/api/auth/api_connector_workers.php?action=update_check";
 
-        public UpdaterService(ILogger<UpdaterService> logger)
+        public UpdaterService(ILogger<UpdaterService> logger, ConfigService configService)
         {
             _logger = logger;
+            _configService = configService;
             // Le client réutilise son pool de sockets : un client jetable par vérification épuiserait
             // les ports éphémères.
             _httpClient = new HttpClient { Timeout = TimeSpan.FromMinutes(15) };
@@ -71,11 +74,13 @@ namespace DorvaTra.Connector.Service
                 _logger.LogInformation("Vérification des mises à jour...");
 
                 // Envoi des paramètres de requête
-                var requestBody = new { current_version = currentVersion, sync_token = syncToken };
+                string architecture = Environment.Is64BitProcess ? "x64" : "x86";
+                var requestBody = new { current_version = currentVersion, sync_token = syncToken, architecture };
+                var apiCheckUrl = (await _configService.LoadConfigAsync()).PlatformUrl.TrimEnd('/') + ApiCheckPath;
 
                 _logger.LogInformation("=> ENVOI API : version installée {version}", currentVersion);
 
-                var response = await _retryPolicy.ExecuteAsync(() => _httpClient.PostAsJsonAsync(ApiCheckUrl, requestBody));
+                var response = await _retryPolicy.ExecuteAsync(() => _httpClient.PostAsJsonAsync(apiCheckUrl, requestBody));
                 // After the retries, a final 5xx or any 4xx throws here, and the catch below turns
                 // it into a skipped check.
                 response.EnsureSuccessStatusCode();

@@ -179,7 +179,7 @@ public class Worker : BackgroundService
                 {
                     // A failure is only logged. NeedsMigration is evaluated again on the next
                     // cycle, so the attempt repeats until the condition clears.
-                    await _legacyMigrationService.TryMigrateAsync(_settings, forceCloudSync: true);
+                    await _legacyMigrationService.TryMigrateAsync(_settings, save: true);
                 }
                 catch (Exception migrationEx)
                 {
