@@ -7,7 +7,8 @@ namespace DorvaTra.Connector.Core.Services
 {
     public static class BatigestPaths
     {
-        public const string ShareRoot = @"\\127.0.0.1\batigestconnect";
+        /// <summary>Partage Batigest Connect de ce poste, remplaçable via FY_BATIGEST_SHARE.</summary>
+        public static string ShareRoot => Environment.GetEnvironmentVariable("FY_BATIGEST_SHARE") ?? @"\\127.0.0.1\batigestconnect";
 
         public static string CompanyFolderName(string localDbName)
         {
@@ -19,7 +20,7 @@ namespace DorvaTra.Connector.Core.Services
         }
 
         public static string CompanyFolder(string localDbName)
-            => ShareRoot + @"\" + CompanyFolderName(localDbName);
+            => Path.Combine(ShareRoot, CompanyFolderName(localDbName));
 
         public static string? ResolveStePrefPath(string localDbName, string? declaredLogoPath = null)
         {

@@ -113,7 +113,7 @@ public class Worker : BackgroundService
         try
         {
             _settings = await _configService.LoadConfigAsync();
-            _logger.LogInformation("Configuration chargée avec succès. Plateforme DorvaTra : {baseUrl}", "https://app.connector-platform.example");
+            _logger.LogInformation("Configuration chargée avec succès. Plateforme DorvaTra : {baseUrl}", _settings.PlatformUrl);
             // This UUID only feeds the observability scope. Each company reads the UUID again
             // inside the loop, and that later value is the one used for authorisation and images.
             machineUuid = await _systemInfoService.GetMachineUuidAsync();
