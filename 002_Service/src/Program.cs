@@ -69,26 +69,7 @@ public class Program
                     options.ServiceName = "DorvaTraService";
                 })
                 .UseSerilog()
-                .ConfigureServices(services =>
-                {
-                    services.AddHttpClient(); // Enregistrement de l'IHttpClientFactory
-                    services.AddSingleton<ConfigService>(configService);
-                    services.AddSingleton<SystemInfoService>();
-                    services.AddSingleton<ApiService>();
-                    services.AddSingleton<WindowsServiceManager>();
-                    services.AddSingleton<SageLicenseReaderService>();
-                    services.AddSingleton<ISageLicenseReaderService>(sp => sp.GetRequiredService<SageLicenseReaderService>());
-                    services.AddSingleton<LegacyMigrationService>();
-                    services.AddSingleton<ImageConversionService>();
-                    services.AddSingleton<ImageSyncService>();
-                    services.AddSingleton<SyncCatalogService>();
-                    services.AddSingleton<DevisExportService>();
-                    services.AddSingleton<MaintenanceService>();
-                    services.AddTransient<SyncService>();
-                    services.AddSingleton<UpdaterService>();
-                    services.AddHostedService<Worker>();
-                    services.AddHostedService<MaintenanceWorker>();
-                })
+                .ConfigureServices(services => AjouterServices(services, configService))
                 .Build();
 
             host.Run();
@@ -102,5 +83,27 @@ public class Program
         {
             Log.CloseAndFlush();
         }
+    }
+
+    /// <summary>Services de l'hôte : ceux du cœur, la mise à jour et les deux travailleurs.</summary>
+    public static void AjouterServices(IServiceCollection services, ConfigService configService)
+    {
+        services.AddHttpClient(); // Enregistrement de l'IHttpClientFactory
+        services.AddSingleton<ConfigService>(configService);
+        services.AddSingleton<SystemInfoService>();
+        services.AddSingleton<ApiService>();
+        services.AddSingleton<WindowsServiceManager>();
+        services.AddSingleton<SageLicenseReaderService>();
+        services.AddSingleton<ISageLicenseReaderService>(sp => sp.GetRequiredService<SageLicenseReaderService>());
+        services.AddSingleton<LegacyMigrationService>();
+        services.AddSingleton<ImageConversionService>();
+        services.AddSingleton<ImageSyncService>();
+        services.AddSingleton<SyncCatalogService>();
+        services.AddSingleton<DevisExportService>();
+        services.AddSingleton<MaintenanceService>();
+        services.AddTransient<SyncService>();
+        services.AddSingleton<UpdaterService>();
+        services.AddHostedService<Worker>();
+        services.AddHostedService<MaintenanceWorker>();
     }
 }
