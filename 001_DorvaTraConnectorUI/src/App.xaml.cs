@@ -223,25 +223,3 @@ public class InverseBoolToVisibilityConverter : IValueConverter
         return value is Visibility v && v != Visibility.Visible;
     }
 }
-
-/// <summary>
-/// Matches on the string form, so the int 0 and the string "0" give the same label, and null
-/// reaches the default case through the null-conditional call.
-/// </summary>
-public class AuthTypeConverter : IValueConverter
-{
-    public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
-    {
-        return value?.ToString() switch
-        {
-            "0" => "Authentification SQL",
-            "1" => "Authentification Windows",
-            _ => "Inconnu"
-        };
-    }
-
-    public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
-    {
-        throw new NotImplementedException();
-    }
-}

@@ -23,7 +23,6 @@ using DorvaTra.Connector.Core.Models;
 using DorvaTra.Connector.Core.Models.Api;
 using DorvaTra.Connector.Core.Services;
 using DorvaTra.Connector.UI.Models;
-using DorvaTra.Connector.UI.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Wpf.Ui.Controls;

@@ -7,10 +7,6 @@ namespace DorvaTra.Connector.UI.Views.Pages;
 
 public partial class ForceSyncPage : UserControl
 {
-    public ForceSyncPage()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// The DataContext is taken when the page loads, not in the constructor, and is left unchanged

@@ -24,18 +24,6 @@ namespace DorvaTra.Connector.UI.Views.Pages
         {
             InitializeComponent();
         }
-
-        private void ForceSyncPage_Loaded(object sender, RoutedEventArgs e)
-        {
-            var mainVm = Application.Current.MainWindow?.DataContext as ViewModels.MainWindowViewModel;
-            if (mainVm != null)
-            {
-                DataContext = mainVm;
-                // Only fills an empty selection, so returning to the page keeps the user's choice.
-                if (mainVm.SelectedCompany == null && mainVm.Companies.Any())
-                    mainVm.SelectedCompany = mainVm.Companies.First();
-            }
-        }
         
         private void SyncLogBox_TextChanged(object sender, TextChangedEventArgs e)
         {
