@@ -27,7 +27,7 @@ public class AppSettings
     public string SessionToken { get; set; } = string.Empty;
     public string UserEmail { get; set; } = string.Empty;
     public string UserDisplayName { get; set; } = string.Empty;
-    public string UserLicenceId { get; set; } = string.Empty;
+    public int UserLicenceId { get; set; }
 
     // Anciennes installations (clé de licence unique, bases et API globales) : lues par la reprise.
     public string? LicenseKey { get; set; }
