@@ -4,7 +4,7 @@
  * qu'appellent ApiService et UpdaterService, à partir des données de départ de appsettings.json
  * (section Plateforme) : jetons, compte gestionnaire, accès MariaDB, commandes de maintenance en
  * attente, fichier de mise à jour. À son démarrage il crée dans MariaDB les tables que le site
- * tient d'habitude (DorvaTraSync, DevisTempEnvoi).
+ * tient d'habitude (DorvaTraSync, DevisTempEnvoi). Il refuse toute clé de licence, exprès.
  */
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -44,9 +44,20 @@ public class PlatformStub
                 ["id"] = ++id,
                 ["action"] = commande["Action"],
                 ["attempt"] = 1,
-                ["payload"] = new JsonObject(commande.GetSection("Payload").GetChildren().Select(p => KeyValuePair.Create(p.Key, (JsonNode?)p.Value)))
+                ["payload"] = Noeud(commande.GetSection("Payload")) ?? new JsonObject()
             });
         }
+    }
+
+    /// <summary>Section de configuration en JSON : objet, tableau si ses clés sont 0, 1, 2…, sinon sa valeur (nombre ou booléen s'il en a la forme).</summary>
+    private static JsonNode? Noeud(IConfigurationSection section)
+    {
+        var enfants = section.GetChildren().ToList();
+        if (enfants.Count == 0)
+            return long.TryParse(section.Value, out var nombre) ? nombre : bool.TryParse(section.Value, out var oui) ? oui : (JsonNode?)section.Value;
+        if (enfants.Select(e => e.Key).SequenceEqual(Enumerable.Range(0, enfants.Count).Select(i => i.ToString())))
+            return new JsonArray(enfants.Select(Noeud).ToArray());
+        return new JsonObject(enfants.Select(e => KeyValuePair.Create(e.Key, Noeud(e))));
     }
 
     public static void Main(string[] args) => Creer(args).Run();
@@ -172,10 +183,9 @@ public class PlatformStub
                 _posteAssocie = Texte(b, "machine_name");
                 return Results.Json(Association(null));
             case "migrate_license":
-                return Texte(b, "license_key") == _donnees["LicenseKey"]
-                    ? Results.Json(Association(null)) : Refus(404, "Clé de licence inconnue.");
+                return Refus(404, "Clé de licence inconnue.");
             case "check_license":
-                return Texte(b, "license_key") == _donnees["LicenseKey"] ? Results.Json(AccesBase()) : Refus(401, "Clé de licence inconnue.");
+                return Refus(401, "Clé de licence inconnue.");
             case "update_check":
                 var derniere = _donnees["MiseAJour:Version"]!;
                 var fichier = _donnees["MiseAJour:Fichier"];

@@ -73,21 +73,25 @@ public class TestsTravaux(Banc banc)
     }
 
     [Fact]
-    public async Task L_ancienne_cle_de_licence_est_reprise_en_jeton_de_synchronisation()
+    public async Task L_ancienne_cle_de_licence_est_refusee_et_les_reglages_restent_sans_jeton()
     {
         var config = banc.Services.GetRequiredService<ConfigService>();
         await config.MutateAsync(s =>
         {
-            s.LicenseKey = "CLE-LICENCE-LOCALE";
+            s.LicenseKey = "CLE-LICENCE-QUELCONQUE";
             s.Companies.Add(new CompanyConfig { DatabaseName = "BTG_DOS_ANCIENNE" });
             return true;
         });
         var reglages = await config.LoadConfigAsync();
 
-        Assert.True(await banc.Services.GetRequiredService<LegacyMigrationService>().TryMigrateAsync(reglages));
+        Assert.False(await banc.Services.GetRequiredService<LegacyMigrationService>().TryMigrateAsync(reglages));
+        var (reussi, _, erreur) = await banc.Services.GetRequiredService<ApiService>().MigrateLegacyLicenseAsync("CLE-LICENCE-QUELCONQUE", "BTG_DOS_ANCIENNE");
+        Assert.False(reussi);
+        Assert.Equal("Clé de licence inconnue.", erreur);
 
         var relus = await config.LoadConfigAsync();
-        Assert.Equal(Banc.Jeton, relus.Companies.Single(c => c.DatabaseName == "BTG_DOS_ANCIENNE").SyncToken);
+        Assert.Empty(relus.Companies.Single(c => c.DatabaseName == "BTG_DOS_ANCIENNE").SyncToken ?? "");
+        Assert.False(relus.LegacyMigrationDone);
         await config.MutateAsync(s => { s.LicenseKey = null; return s.Companies.RemoveAll(c => c.DatabaseName == "BTG_DOS_ANCIENNE"); });
     }
 
