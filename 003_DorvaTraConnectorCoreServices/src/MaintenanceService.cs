@@ -288,13 +288,12 @@ public class MaintenanceService
             return MaintenanceOutcome.Failed("Charge utile invalide : « settings » est absent ou n'est pas un objet.");
         }
 
-        // Key names are compared without case, so "Log_Level" passes this check. Apply, however,
-        // reads properties with exact case and would ignore that key, so it is accepted yet never
-        // applied.
+        // Key names are compared with exact case, as Apply reads them, so "Log_Level" is refused
+        // here rather than accepted and never applied.
         var unknown = proposed.Value
             .EnumerateObject()
             .Select(property => property.Name)
-            .Where(name => !ConfigurableKeys.Contains(name, StringComparer.OrdinalIgnoreCase))
+            .Where(name => !ConfigurableKeys.Contains(name, StringComparer.Ordinal))
             .ToList();
         // The whole request is refused if a single key is not allowed, and nothing is written.
         // This keeps a partly applied change from being reported as a success.
@@ -939,7 +938,7 @@ public class MaintenanceService
         var port = command.GetString("port", settings.GlobalDbPort);
         var connType = command.GetString("conn_type", settings.GlobalDbConnectionType);
         var user = command.GetString("user", settings.GlobalDbUser);
-        var password = command.GetString("password", settings.GlobalDbPassword);
+        var password = command.GetString("password", string.Empty);
         // A placeholder or empty password is replaced by the stored one only when the server and
         // port match the stored settings, trimmed and compared without case. This keeps the stored
         // password from being sent to a different host. Otherwise an empty password is used.
@@ -981,7 +980,7 @@ public class MaintenanceService
         var port = command.GetString("port", settings.GlobalDbPort);
         var connType = command.GetString("conn_type", settings.GlobalDbConnectionType);
         var user = command.GetString("user", settings.GlobalDbUser);
-        var password = command.GetString("password", settings.GlobalDbPassword);
+        var password = command.GetString("password", string.Empty);
         // Same rule as discovery: the stored password is reused only when the target is the stored
         // server and port.
         if (password == SecretPlaceholder || string.IsNullOrEmpty(password))

@@ -110,7 +110,10 @@ namespace DorvaTra.Connector.Core.Services
                                 // reported.
                                 checkCmd.Parameters.AddWithValue("@pkVal", ConvertPkValueForMssql(entry.RowIdString, pkColType) ?? DBNull.Value);
                                 
-                                bool exists = await checkCmd.ExecuteScalarAsync() != null;
+                                // A row written by an earlier run of this sync (its log not yet
+                                // cleared) carries no foreign change and is no conflict.
+                                bool exists = await checkCmd.ExecuteScalarAsync() != null
+                                    && await GetRowVersionAsync(mssqlConnection, transaction, entry.TableName, pks, new[] { ConvertPkValueForMssql(entry.RowIdString, pkColType) }, lastSyncVersion) > 0;
 
                                 if (exists)
                                 {
@@ -190,8 +193,8 @@ namespace DorvaTra.Connector.Core.Services
                 {
                     // The rollback covers only MSSQL work. Remote renumbering done by
                     // ShiftRemoteIdAsync and ClientDef API calls have already happened and are not
-                    // undone here.
-                    await transaction.RollbackAsync();
+                    // undone here. A transaction already committed has no connection left to roll back.
+                    if (transaction.Connection != null) await transaction.RollbackAsync();
                     _logger.LogError(ex, "ERREUR CRITIQUE lors de l'import MySQL -> MSSQL. Transaction annulée.");
                     throw;
                 }
@@ -219,14 +222,15 @@ namespace DorvaTra.Connector.Core.Services
         ///  - I puis ... puis D    → D dernier (la ligne est supprimée)
         ///  - D puis I ou D puis U → U  (la ligne est restaurée avec son nouvel état)
         ///  - sinon                → état final simple de la dernière entrée
-        /// L'ordre MySQL (Id croissant) est conservé pour les paires de tables différentes.
+        /// L'ordre MySQL (Id croissant) est conservé pour les paires de tables différentes : une
+        /// insertion garde la place de sa première entrée, les autres opérations celle de leur dernière.
         /// </summary>
         private static List<SyncLogEntry> CompactSyncLogEntries(List<SyncLogEntry> entries)
         {
             // An empty or single-entry list is returned unchanged, without being copied.
             if (entries.Count <= 1) return entries;
 
-            var result = new List<SyncLogEntry>(entries.Count);
+            var result = new List<SyncLogEntry?>(entries.Count);
             var indexByKey = new Dictionary<string, int>(StringComparer.Ordinal);
 
             foreach (var entry in entries)
@@ -250,7 +254,7 @@ namespace DorvaTra.Connector.Core.Services
                     continue;
                 }
 
-                var existing = result[index];
+                var existing = result[index]!;
                 var prevOp = existing.Operation;
                 var currentOp = entry.Operation;
 
@@ -277,9 +281,17 @@ namespace DorvaTra.Connector.Core.Services
 
                 // RowIdString reste identique par clé ; Id prend la valeur la plus récente.
                 existing.Id = entry.Id;
+                // Hors insertion, l'état final se rejoue à la place de la dernière entrée, après
+                // les lignes (parents) qu'il peut désigner.
+                if (existing.Operation != "I")
+                {
+                    result[index] = null;
+                    indexByKey[key] = result.Count;
+                    result.Add(existing);
+                }
             }
 
-            return result;
+            return result.OfType<SyncLogEntry>().ToList();
         }
 
         /// <summary>
@@ -334,7 +346,7 @@ namespace DorvaTra.Connector.Core.Services
                 // Cas ALPHANUMERIQUE (ex: DorvaTra 12 caractères)
                 string? currentMax = null;
 
-                using (var cmdMssql = new SqlCommand($"SELECT MAX([{mssqlColumn}]) FROM [{mssqlTable}]", mssqlConn, trans))
+                using (var cmdMssql = new SqlCommand($"SELECT TOP 1 [{mssqlColumn}] FROM [{mssqlTable}] ORDER BY LEN([{mssqlColumn}]) DESC, [{mssqlColumn}] DESC", mssqlConn, trans))
                 {
                     var res = await cmdMssql.ExecuteScalarAsync();
                     if (res != null && res != DBNull.Value && !string.IsNullOrWhiteSpace(res.ToString()))
@@ -343,7 +355,7 @@ namespace DorvaTra.Connector.Core.Services
 
                 try
                 {
-                    using (var cmdMysql = new MySqlCommand($"SELECT MAX(`{mysqlColumn}`) FROM `{mysqlTable}`", mysqlConn))
+                    using (var cmdMysql = new MySqlCommand($"SELECT `{mysqlColumn}` FROM `{mysqlTable}` ORDER BY CHAR_LENGTH(`{mysqlColumn}`) DESC, `{mysqlColumn}` DESC LIMIT 1", mysqlConn))
                     {
                         var res = await cmdMysql.ExecuteScalarAsync();
                         if (res != null && res != DBNull.Value && !string.IsNullOrWhiteSpace(res.ToString()))

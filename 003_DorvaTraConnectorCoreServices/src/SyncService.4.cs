@@ -169,13 +169,13 @@ namespace DorvaTra.Connector.Core.Services
 
                         // Each child row's sync-log key is tab-separated and begins with the
                         // parent key, so only the leading segment is rewritten. For example, oldId
-                        // "A1", newId "B7" and key "A1\t3" give "B7\t3". The LIKE on oldId plus a
+                        // "A1", newId "B7" and key "A1\t3" give "B7\t3". The match on oldId plus a
                         // tab keeps "A10\t3" from matching "A1".
                         string upSyncChildSql = @"
                     UPDATE DorvaTraSync 
-                    SET row_id_string = CONCAT(@newId, SUBSTRING(row_id_string, LENGTH(@oldId) + 1))
+                    SET row_id_string = CONCAT(@newId, SUBSTRING(row_id_string, CHAR_LENGTH(@oldId) + 1))
                     WHERE table_name = @childTable 
-                    AND (row_id_string = @oldId OR row_id_string LIKE CONCAT(@oldId, '\t%'))";
+                    AND (row_id_string = @oldId OR LEFT(row_id_string, CHAR_LENGTH(@oldId) + 1) = CONCAT(@oldId, '\t'))";
                         using (var cmdOff = new MySqlCommand(upSyncChildSql, mysqlConn, mysqlTrans))
                         {
                             cmdOff.Parameters.AddWithValue("@newId", newId);
@@ -196,7 +196,7 @@ namespace DorvaTra.Connector.Core.Services
                                     SUBSTRING_INDEX(row_id_string, '\t', 1),
                                     '\t',
                                     @newId,
-                                    SUBSTRING(row_id_string, LENGTH(SUBSTRING_INDEX(row_id_string, '\t', 2)) + 1)
+                                    SUBSTRING(row_id_string, CHAR_LENGTH(SUBSTRING_INDEX(row_id_string, '\t', 2)) + 1)
                                 )
                                 WHERE table_name = 'SuiviMO'
                                   AND SUBSTRING_INDEX(SUBSTRING_INDEX(row_id_string, '\t', 2), '\t', -1) = @oldId";

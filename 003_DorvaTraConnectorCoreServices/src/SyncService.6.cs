@@ -277,9 +277,9 @@ namespace DorvaTra.Connector.Core.Services
         {
             using var cmd = new SqlCommand("SELECT CHANGE_TRACKING_CURRENT_VERSION()", connection);
             var result = await cmd.ExecuteScalarAsync();
-            // CHANGE_TRACKING_CURRENT_VERSION() returns NULL when change tracking is off; that
-            // NULL comes back as DBNull, not null, so Convert.ToInt64 would throw here.
-            return result != null ? Convert.ToInt64(result) : 0;
+            // CHANGE_TRACKING_CURRENT_VERSION() returns NULL (DBNull) when change tracking is off,
+            // which gives 0 like an empty result.
+            return result != null && result != DBNull.Value ? Convert.ToInt64(result) : 0;
         }
 
         private async Task UpdateLastSyncVersionAsync(SqlConnection connection, long newVersion)
@@ -392,7 +392,7 @@ namespace DorvaTra.Connector.Core.Services
                 }
 
                 using var cmd = new SqlCommand(@"
-                    SELECT COLUMN_NAME, DATA_TYPE, CHARACTER_MAXIMUM_LENGTH, IS_NULLABLE,
+                    SELECT COLUMN_NAME, DATA_TYPE, CHARACTER_MAXIMUM_LENGTH, IS_NULLABLE, NUMERIC_PRECISION, NUMERIC_SCALE,
                     COLUMNPROPERTY(object_id(TABLE_SCHEMA + '.' + TABLE_NAME), COLUMN_NAME, 'IsIdentity') AS IsIdentity
                     FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @tableName", mssqlConn);
                 cmd.Parameters.AddWithValue("@tableName", tableName);

@@ -439,9 +439,10 @@ public partial class SyncService
                 // Only the named column may keep its identity as AUTO_INCREMENT; every other
                 // identity column is converted as a plain typed column.
                 var isAutoIncrementColumn = autoIncrementColumn != null && Name.Equals(autoIncrementColumn, StringComparison.OrdinalIgnoreCase);
-                // GetDataTypeName(0) is the type of the reader's first field, not of this column,
-                // and is used only for types absent from the switch.
-                Definition = ConvertMssqlTypeToMySql(Name, dataType, maxLength, isNullable, isIdentity, reader.GetDataTypeName(0), !isAutoIncrementColumn);
+                // The column's own type name, with precision and scale for decimals, is used as is
+                // for types absent from the switch.
+                var columnType = dataType is "decimal" or "numeric" ? $"DECIMAL({reader["NUMERIC_PRECISION"]}, {reader["NUMERIC_SCALE"]})" : dataType;
+                Definition = ConvertMssqlTypeToMySql(Name, dataType, maxLength, isNullable, isIdentity, columnType, !isAutoIncrementColumn);
                 return;
             }
 
@@ -467,7 +468,7 @@ public partial class SyncService
             {
                 definition.Append(type switch
                 {
-                    "varchar" or "char" => $"VARCHAR({(len == -1 ? "255" : len.ToString())})",
+                    "varchar" or "char" => len != -1 ? $"VARCHAR({len})" : "LONGTEXT",
                     "nvarchar" or "nchar" => len != -1 ? $"VARCHAR({len})" : "LONGTEXT",
                     "text" or "ntext" => "LONGTEXT",
                     "bit" => "TINYINT(1)",

@@ -1,9 +1,12 @@
+using System.Data;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using DorvaTra.Connector.Core.Batigest;
 using DorvaTra.Connector.Core.Models;
 using DorvaTra.Connector.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
+using MySql.Data.MySqlClient;
 using Xunit;
 
 namespace DorvaTra.Connector.Tests;
@@ -51,6 +54,70 @@ public class TestsRegles(Banc banc)
         Assert.True((await maintenance.ExecuteAsync(Commande("api"), CancellationToken.None)).Success);
         var refus = await maintenance.ExecuteAsync(Commande("faux"), CancellationToken.None);
         Assert.Equal((false, 401), (refus.Success, (int)refus.Result["status_code"]!));
+    }
+
+    [Fact]
+    public async Task La_commande_UpdateConfig_refuse_une_cle_que_Apply_ne_lirait_pas()
+    {
+        var refus = await banc.Services.GetRequiredService<MaintenanceService>().ExecuteAsync(new MaintenanceCommand
+        {
+            Id = 8, Action = "UpdateConfig",
+            Payload = JsonSerializer.SerializeToElement(new { settings = new Dictionary<string, int> { ["Log_Level"] = 4 } })
+        }, CancellationToken.None);
+        Assert.False(refus.Success);
+    }
+
+    private static T Prive<T>(object? cible, string methode, params object?[] arguments) =>
+        (T)typeof(SyncService).GetMethod(methode, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)!.Invoke(cible, arguments)!;
+
+    [Fact]
+    public void Le_journal_compacte_rejoue_une_mise_a_jour_apres_le_parent_qu_elle_designe()
+    {
+        SyncLogEntry E(int id, string table, string cle, string op) => new() { Id = id, TableName = table, RowIdString = cle, Operation = op };
+        var compacte = Prive<List<SyncLogEntry>>(null, "CompactSyncLogEntries", new List<SyncLogEntry>
+        {
+            E(1, "Interv", "A", "U"), E(2, "ClientDef", "P", "I"), E(3, "Interv", "A", "U"),
+            E(4, "Devis", "D", "I"), E(5, "DevisLigne", "D\t1", "I"), E(6, "Devis", "D", "U")
+        });
+        Assert.Equal(["P:I", "A:U", "D:I", "D\t1:I"], compacte.Select(e => $"{e.RowIdString}:{e.Operation}"));
+    }
+
+    [Fact]
+    public void Le_schema_distant_reprend_le_type_de_chaque_colonne_SQL_Server()
+    {
+        var table = new DataTable();
+        foreach (var nom in new[] { "COLUMN_NAME", "DATA_TYPE", "CHARACTER_MAXIMUM_LENGTH", "IS_NULLABLE", "NUMERIC_PRECISION", "NUMERIC_SCALE", "IsIdentity" })
+            table.Columns.Add(nom, typeof(object));
+        table.Rows.Add("Qte", "smallint", DBNull.Value, "YES", 5, 0, 0);
+        table.Rows.Add("Prix", "decimal", DBNull.Value, "NO", 18, 4, 0);
+        table.Rows.Add("Notes", "varchar", -1, "YES", DBNull.Value, DBNull.Value, 0);
+        var colonne = typeof(SyncService).GetNestedType("ColumnInfo", BindingFlags.NonPublic)!;
+        var definitions = new List<string>();
+        using var lecteur = table.CreateDataReader();
+        while (lecteur.Read()) definitions.Add((string)colonne.GetProperty("Definition")!.GetValue(Activator.CreateInstance(colonne, lecteur, true, null))!);
+        Assert.Equal(["`Qte` SMALLINT NULL", "`Prix` DECIMAL(18, 4) NOT NULL", "`Notes` LONGTEXT NULL"], definitions);
+    }
+
+    [Fact]
+    public async Task Le_decalage_d_un_code_distant_reecrit_les_cles_du_journal_caractere_par_caractere()
+    {
+        await using var mysql = await banc.MySqlAsync();
+        async Task Executer(string sql) { await using var commande = new MySqlCommand(sql, mysql); await commande.ExecuteNonQueryAsync(); }
+        await Executer("CREATE TABLE Interv (Code VARCHAR(20) PRIMARY KEY); CREATE TABLE IntervLigne (CodeDoc VARCHAR(20)); CREATE TABLE SuiviMO (CodeIntervention VARCHAR(20)); " +
+            "INSERT INTO Interv VALUES ('É_1'); INSERT INTO DorvaTraSync (table_name, row_id_string, operation) VALUES ('IntervLigne', 'É_1\t3', 'I'), ('IntervLigne', 'ÉA1\t4', 'I'), ('SuiviMO', 'é\tÉ_1\t5', 'I')");
+        try
+        {
+            await Prive<Task>(banc.Services.GetRequiredService<SyncService>(), "ShiftRemoteIdAsync", mysql, "Interv", "Code", "É_1", "IN9", null);
+            var cles = new List<string>();
+            await using var lecture = new MySqlCommand("SELECT row_id_string FROM DorvaTraSync WHERE table_name IN ('IntervLigne', 'SuiviMO') ORDER BY id", mysql);
+            await using (var lecteur = await lecture.ExecuteReaderAsync())
+                while (await lecteur.ReadAsync()) cles.Add(lecteur.GetString(0));
+            Assert.Equal(["IN9\t3", "ÉA1\t4", "é\tIN9\t5"], cles);
+        }
+        finally
+        {
+            await Executer("DROP TABLE Interv, IntervLigne, SuiviMO; DELETE FROM DorvaTraSync WHERE table_name IN ('IntervLigne', 'SuiviMO')");
+        }
     }
 
     [Fact]
