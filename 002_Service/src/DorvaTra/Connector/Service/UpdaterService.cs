@@ -51,6 +51,8 @@ namespace DorvaTra.Connector.Service
                         var reason = outcome.Exception?.Message ?? $"HTTP {(int)outcome.Result.StatusCode}";
                         _logger.LogWarning("Tentative {attempt}/3 échouée ({reason}). Réessai dans {delay}s...",
                             attempt, reason, delay.TotalSeconds);
+                        // The discarded 5xx response is released so its connection returns to the pool.
+                        outcome.Result?.Dispose();
                     });
         }
 
@@ -139,7 +141,7 @@ namespace DorvaTra.Connector.Service
                 }
 
                 // Téléchargement du fichier avec la politique de réessai
-                var response = await _retryPolicy.ExecuteAsync(() => _httpClient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead));
+                using var response = await _retryPolicy.ExecuteAsync(() => _httpClient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead));
                 // ResponseHeadersRead lets the body stream to disk instead of being held in
                 // memory.
                 response.EnsureSuccessStatusCode();

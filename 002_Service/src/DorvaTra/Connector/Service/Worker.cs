@@ -459,7 +459,8 @@ public class Worker : BackgroundService
 
                                     // WaitAsync ends the wait as soon as the token is cancelled,
                                     // even if the open itself has not returned yet. The resulting
-                                    // OperationCanceledException is rethrown below.
+                                    // OperationCanceledException is rethrown below, once both
+                                    // connections are released.
                                     await mysqlConnection.OpenAsync().WaitAsync(stoppingToken);
 
                                     connectionsSuccessful = true;
@@ -468,6 +469,8 @@ public class Worker : BackgroundService
                                 }
                                 catch (OperationCanceledException)
                                 {
+                                    if (mssqlConnection != null) { try { await mssqlConnection.DisposeAsync(); } catch { } }
+                                    if (mysqlConnection != null) { try { await mysqlConnection.DisposeAsync(); } catch { } }
                                     throw;
                                 }
                                 catch (Exception connEx)
