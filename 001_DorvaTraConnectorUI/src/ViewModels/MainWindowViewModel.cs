@@ -197,6 +197,7 @@ namespace DorvaTra.Connector.UI.ViewModels
         [ObservableProperty]
         [NotifyCanExecuteChangedFor(nameof(EditCompanyCommand))]
         [NotifyCanExecuteChangedFor(nameof(DeleteCompanyCommand))]
+        [NotifyCanExecuteChangedFor(nameof(ForceSyncCommand))]
         private CompanyConfig? _selectedCompany;
 
         /// <summary>
@@ -592,6 +593,9 @@ namespace DorvaTra.Connector.UI.ViewModels
                 MessageBox.Show("Veuillez sélectionner une société cible.", "Aucune société sélectionnée", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
+            // The company is kept for the whole run, even if another one is picked in the list
+            // meanwhile.
+            var company = SelectedCompany;
 
             // Merges the tables of checked modules with the checked environment tables, dropping
             // empty names and duplicates. For example, module A with X and Y plus environment
@@ -683,7 +687,7 @@ namespace DorvaTra.Connector.UI.ViewModels
                     var systemInfoForImages = _serviceProvider.GetRequiredService<SystemInfoService>();
                     var uuid = await systemInfoForImages.GetMachineUuidAsync();
 
-                    var imageReport = await imageSync.RunFullPassAsync(dbConfig, SelectedCompany, uuid, progress);
+                    var imageReport = await imageSync.RunFullPassAsync(dbConfig, company, uuid, progress);
                     logBuilder.AppendLine($"[{DateTime.Now:T}] Images : {imageReport}");
                     if (imageReport.Aborted)
                         logBuilder.AppendLine($"[{DateTime.Now:T}] Reprise des images INTERROMPUE : {imageReport.AbortReason}");
@@ -704,7 +708,7 @@ namespace DorvaTra.Connector.UI.ViewModels
                 SyncLog = logBuilder.ToString();
                 // Only a successful acknowledgement marks the database as initialised. On failure,
                 // the method logs a warning and returns.
-                var acknowledged = await _apiService.AcknowledgeForceSyncAsync(SelectedCompany?.SyncToken ?? "");
+                var acknowledged = await _apiService.AcknowledgeForceSyncAsync(company.SyncToken ?? "");
                 if (!acknowledged)
                 {
                     logBuilder.AppendLine($"[{DateTime.Now:T}] Avertissement : impossible de marquer la base comme initialisée (API injoignable). Réessayez le Force si la sync automatique ne démarre pas.");

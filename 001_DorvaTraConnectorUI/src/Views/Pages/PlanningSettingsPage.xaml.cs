@@ -157,6 +157,8 @@ public partial class PlanningSettingsPage : UserControl
 
     private void Cell_MouseEnter(object sender, MouseEventArgs e)
     {
+        // A button released outside the schedule container ends the drag here.
+        if (e.LeftButton != MouseButtonState.Pressed) _isDragging = false;
         if (!_isDragging) return;
         if (sender is not Border b || b.Tag is not int[] pos) return;
         ApplyCellValue(pos[0], pos[1], _dragValue);
