@@ -20,12 +20,12 @@ public partial class ForceSyncPage : UserControl
             // On partage le même ViewModel que la fenêtre principale.
             this.DataContext = mainVm;
 
-            // Auto-sélection de la première base si aucune n'est sélectionnée.
-            if (mainVm.SelectedDatabase == null && mainVm.Databases.Any())
+            // Auto-sélection de la première société si aucune n'est sélectionnée.
+            if (mainVm.SelectedCompany == null && mainVm.Companies.Any())
             {
-                // Selects the first database only when none is selected and the list is not empty,
+                // Selects the first company only when none is selected and the list is not empty,
                 // so an existing choice is kept.
-                mainVm.SelectedDatabase = mainVm.Databases.First();
+                mainVm.SelectedCompany = mainVm.Companies.First();
             }
         }
     }
