@@ -108,12 +108,13 @@ namespace DorvaTra.Connector.Core.Services
                                 // If the key text cannot be converted for the column type, the
                                 // check runs against NULL. That never matches, so no conflict is
                                 // reported.
-                                checkCmd.Parameters.AddWithValue("@pkVal", ConvertPkValueForMssql(entry.RowIdString, pkColType) ?? DBNull.Value);
+                                var pkValue = ConvertPkValueForMssql(entry.RowIdString, pkColType);
+                                checkCmd.Parameters.AddWithValue("@pkVal", pkValue ?? DBNull.Value);
                                 
                                 // A row written by an earlier run of this sync (its log not yet
                                 // cleared) carries no foreign change and is no conflict.
                                 bool exists = await checkCmd.ExecuteScalarAsync() != null
-                                    && await GetRowVersionAsync(mssqlConnection, transaction, entry.TableName, pks, new[] { ConvertPkValueForMssql(entry.RowIdString, pkColType) }, lastSyncVersion) > 0;
+                                    && await GetRowVersionAsync(mssqlConnection, transaction, entry.TableName, pks, new[] { pkValue }, lastSyncVersion) > 0;
 
                                 if (exists)
                                 {

@@ -468,8 +468,7 @@ public partial class SyncService
             {
                 definition.Append(type switch
                 {
-                    "varchar" or "char" => len != -1 ? $"VARCHAR({len})" : "LONGTEXT",
-                    "nvarchar" or "nchar" => len != -1 ? $"VARCHAR({len})" : "LONGTEXT",
+                    "varchar" or "char" or "nvarchar" or "nchar" => len != -1 ? $"VARCHAR({len})" : "LONGTEXT",
                     "text" or "ntext" => "LONGTEXT",
                     "bit" => "TINYINT(1)",
                     "int" => "INT",
