@@ -302,7 +302,7 @@ public class MaintenanceService
             return MaintenanceOutcome.Failed(
                 "Champs non modifiables à distance : " + string.Join(", ", unknown) + ".",
                 ("refused", unknown),
-                ("allowed", (object)ConfigurableKeys));
+                ("allowed", ConfigurableKeys));
         }
 
         // Apply runs inside MutateAsync, and what it returns is what gets reported. Fields that

@@ -1,4 +1,19 @@
-using System;using System.Collections.Generic;using System.Globalization;using System.IO;using System.Management;using System.Net.Http;using System.Net.NetworkInformation;using System.Net.Sockets;using System.Runtime.InteropServices;using System.Security.Authentication;using System.Security.Cryptography;using System.Text;using System.Threading.Tasks;using DorvaTra.Connector.Core.Models;using Microsoft.Extensions.Logging;using Sentry;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Management;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using DorvaTra.Connector.Core.Models;
+using Microsoft.Extensions.Logging;
+using Sentry;
 
 namespace DorvaTra.Connector.Core.Services
 {
@@ -168,16 +183,16 @@ namespace DorvaTra.Connector.Core.Services
 
             // A match at any level of the chain drops the whole event, even if the outer exception
             // is of another type.
-            foreach (var semanticErreur in toutesLesExceptions)
+            foreach (var erreur in toutesLesExceptions)
             {
                 // Arrêt volontaire.
-                if (semanticErreur is TaskCanceledException or OperationCanceledException) return null;
+                if (erreur is TaskCanceledException or OperationCanceledException) return null;
 
                 // Connexion coupée ou refusée.
                 //   10053 → connexion abandonnée localement.
                 //   10054 → fermée par l'hôte distant.
                 //   10061 → connexion refusée.
-                if (semanticErreur is SocketException se &&
+                if (erreur is SocketException se &&
                     (se.ErrorCode == 10054 || se.ErrorCode == 10053 || se.ErrorCode == 10061 ||
                      se.SocketErrorCode == SocketError.ConnectionRefused ||
                      se.Message.Contains("fermée par l’hôte distant") ||
@@ -187,30 +202,30 @@ namespace DorvaTra.Connector.Core.Services
                      se.Message.Contains("Connection refused"))) return null;
 
                 // IOException levées en cascade à partir d'une coupure TCP ou TLS.
-                if (semanticErreur is IOException ioe &&
+                if (erreur is IOException ioe &&
                     (ioe.Message.Contains("I/O error occurred") ||
                      ioe.Message.IndexOf("handshake", StringComparison.OrdinalIgnoreCase) >= 0 ||
                      ioe.Message.IndexOf("SSL", StringComparison.OrdinalIgnoreCase) >= 0 ||
                      ioe.Message.Contains("response ended prematurely"))) return null;
 
                 // Échec TLS « Authentication to host ... failed ».
-                if (semanticErreur is AuthenticationException ae &&
+                if (erreur is AuthenticationException ae &&
                     (ae.Message.IndexOf("Authentication to host", StringComparison.OrdinalIgnoreCase) >= 0 ||
                      ae.Message.IndexOf("handshake", StringComparison.OrdinalIgnoreCase) >= 0)) return null;
 
                 // Même échec, porté par un message non typé.
-                if (semanticErreur.Message.IndexOf("Authentication to host", StringComparison.OrdinalIgnoreCase) >= 0 &&
-                    (semanticErreur.Message.IndexOf("failed", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                     semanticErreur.Message.IndexOf("I/O error", StringComparison.OrdinalIgnoreCase) >= 0)) return null;
+                if (erreur.Message.IndexOf("Authentication to host", StringComparison.OrdinalIgnoreCase) >= 0 &&
+                    (erreur.Message.IndexOf("failed", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                     erreur.Message.IndexOf("I/O error", StringComparison.OrdinalIgnoreCase) >= 0)) return null;
 
                 // MySQL injoignable.
-                if (semanticErreur.GetType().Name == "MySqlException" &&
-                    (semanticErreur.Message.Contains("Timeout expired") ||
-                     semanticErreur.Message.Contains("Unable to connect") ||
-                     semanticErreur.Message.Contains("Fatal error encountered"))) return null;
+                if (erreur.GetType().Name == "MySqlException" &&
+                    (erreur.Message.Contains("Timeout expired") ||
+                     erreur.Message.Contains("Unable to connect") ||
+                     erreur.Message.Contains("Fatal error encountered"))) return null;
 
                 // SQL Server injoignable.
-                if (semanticErreur is Microsoft.Data.SqlClient.SqlException se2 &&
+                if (erreur is Microsoft.Data.SqlClient.SqlException se2 &&
                     (se2.Number == -1 || se2.Number == 0 || se2.Number == 2 || se2.Number == 53 || se2.Number == 258 || se2.Number == 10054 || se2.Number == 10061 ||
                      se2.Message.Contains("A network-related or instance-specific error occurred", StringComparison.OrdinalIgnoreCase) ||
                      se2.Message.Contains("The wait operation timed out", StringComparison.OrdinalIgnoreCase) ||
@@ -222,7 +237,7 @@ namespace DorvaTra.Connector.Core.Services
                 }
 
                 // HttpRequestException de connexion/noms/SSL
-                if (semanticErreur is HttpRequestException hre &&
+                if (erreur is HttpRequestException hre &&
                     (hre.HttpRequestError == HttpRequestError.ConnectionError ||
                      hre.HttpRequestError == HttpRequestError.NameResolutionError ||
                      hre.Message.IndexOf("SSL connection could not be established", StringComparison.OrdinalIgnoreCase) >= 0 ||
@@ -236,8 +251,8 @@ namespace DorvaTra.Connector.Core.Services
                 }
 
                 // Réponse HTTP interrompue.
-                if (semanticErreur.GetType().Name == "HttpIOException" &&
-                    semanticErreur.Message.Contains("response ended prematurely")) return null;
+                if (erreur.GetType().Name == "HttpIOException" &&
+                    erreur.Message.Contains("response ended prematurely")) return null;
             }
 
             // Les exceptions SQL, MySQL et d'URI restantes sont conservées.

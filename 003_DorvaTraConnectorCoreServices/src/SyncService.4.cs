@@ -86,11 +86,11 @@ namespace DorvaTra.Connector.Core.Services
                     AND REFERENCED_COLUMN_NAME = @pkCol 
                     AND TABLE_SCHEMA = DATABASE()";
 
-                using (var cmdOff = new MySqlCommand(discoverSql, mysqlConn))
+                using (var cmd = new MySqlCommand(discoverSql, mysqlConn))
                 {
-                    cmdOff.Parameters.AddWithValue("@tableName", tableName);
-                    cmdOff.Parameters.AddWithValue("@pkCol", pkColName);
-                    using var reader = await cmdOff.ExecuteReaderAsync();
+                    cmd.Parameters.AddWithValue("@tableName", tableName);
+                    cmd.Parameters.AddWithValue("@pkCol", pkColName);
+                    using var reader = await cmd.ExecuteReaderAsync();
                     while (await reader.ReadAsync())
                     {
                         childTables.Add((reader.GetString(0), reader.GetString(1)));
@@ -132,11 +132,11 @@ namespace DorvaTra.Connector.Core.Services
                 try
                 {
                     string upParentSql = $"UPDATE `{Q(tableName)}` SET `{Q(pkColName)}` = @newId WHERE `{Q(pkColName)}` = @oldId";
-                    using (var cmdOff = new MySqlCommand(upParentSql, mysqlConn, mysqlTrans))
+                    using (var cmd = new MySqlCommand(upParentSql, mysqlConn, mysqlTrans))
                     {
-                        cmdOff.Parameters.AddWithValue("@newId", newId);
-                        cmdOff.Parameters.AddWithValue("@oldId", oldId);
-                        await cmdOff.ExecuteNonQueryAsync();
+                        cmd.Parameters.AddWithValue("@newId", newId);
+                        cmd.Parameters.AddWithValue("@oldId", oldId);
+                        await cmd.ExecuteNonQueryAsync();
                     }
 
                     // The INTERV counter only moves forward. A row is left alone when its value is
@@ -148,10 +148,10 @@ namespace DorvaTra.Connector.Core.Services
                         try
                         {
                             string upDcSql = @"UPDATE `DernierCode` SET `DernierCode` = @newId WHERE `NomTable` = 'INTERV' AND (`DernierCode` IS NULL OR `DernierCode` < @newId)";
-                            using (var cmdOff = new MySqlCommand(upDcSql, mysqlConn, mysqlTrans))
+                            using (var cmd = new MySqlCommand(upDcSql, mysqlConn, mysqlTrans))
                             {
-                                cmdOff.Parameters.AddWithValue("@newId", newId);
-                                await cmdOff.ExecuteNonQueryAsync();
+                                cmd.Parameters.AddWithValue("@newId", newId);
+                                await cmd.ExecuteNonQueryAsync();
                             }
                         }
                         catch { }
@@ -160,11 +160,11 @@ namespace DorvaTra.Connector.Core.Services
                     foreach (var child in existingChildren)
                     {
                         string upChildSql = $"UPDATE `{Q(child.ChildTable)}` SET `{Q(child.FkCol)}` = @newId WHERE `{Q(child.FkCol)}` = @oldId";
-                        using (var cmdOff = new MySqlCommand(upChildSql, mysqlConn, mysqlTrans))
+                        using (var cmd = new MySqlCommand(upChildSql, mysqlConn, mysqlTrans))
                         {
-                            cmdOff.Parameters.AddWithValue("@newId", newId);
-                            cmdOff.Parameters.AddWithValue("@oldId", oldId);
-                            await cmdOff.ExecuteNonQueryAsync();
+                            cmd.Parameters.AddWithValue("@newId", newId);
+                            cmd.Parameters.AddWithValue("@oldId", oldId);
+                            await cmd.ExecuteNonQueryAsync();
                         }
 
                         // Each child row's sync-log key is tab-separated and begins with the
@@ -176,12 +176,12 @@ namespace DorvaTra.Connector.Core.Services
                     SET row_id_string = CONCAT(@newId, SUBSTRING(row_id_string, CHAR_LENGTH(@oldId) + 1))
                     WHERE table_name = @childTable 
                     AND (row_id_string = @oldId OR LEFT(row_id_string, CHAR_LENGTH(@oldId) + 1) = CONCAT(@oldId, '\t'))";
-                        using (var cmdOff = new MySqlCommand(upSyncChildSql, mysqlConn, mysqlTrans))
+                        using (var cmd = new MySqlCommand(upSyncChildSql, mysqlConn, mysqlTrans))
                         {
-                            cmdOff.Parameters.AddWithValue("@newId", newId);
-                            cmdOff.Parameters.AddWithValue("@oldId", oldId);
-                            cmdOff.Parameters.AddWithValue("@childTable", child.ChildTable);
-                            await cmdOff.ExecuteNonQueryAsync();
+                            cmd.Parameters.AddWithValue("@newId", newId);
+                            cmd.Parameters.AddWithValue("@oldId", oldId);
+                            cmd.Parameters.AddWithValue("@childTable", child.ChildTable);
+                            await cmd.ExecuteNonQueryAsync();
                         }
 
                         if (tableName.Equals("Interv", StringComparison.OrdinalIgnoreCase) && child.ChildTable.Equals("SuiviMO", StringComparison.OrdinalIgnoreCase))
@@ -200,11 +200,11 @@ namespace DorvaTra.Connector.Core.Services
                                 )
                                 WHERE table_name = 'SuiviMO'
                                   AND SUBSTRING_INDEX(SUBSTRING_INDEX(row_id_string, '\t', 2), '\t', -1) = @oldId";
-                            using (var cmdOff = new MySqlCommand(upSyncSuiviMoSql, mysqlConn, mysqlTrans))
+                            using (var cmd = new MySqlCommand(upSyncSuiviMoSql, mysqlConn, mysqlTrans))
                             {
-                                cmdOff.Parameters.AddWithValue("@newId", newId);
-                                cmdOff.Parameters.AddWithValue("@oldId", oldId);
-                                await cmdOff.ExecuteNonQueryAsync();
+                                cmd.Parameters.AddWithValue("@newId", newId);
+                                cmd.Parameters.AddWithValue("@oldId", oldId);
+                                await cmd.ExecuteNonQueryAsync();
                             }
                         }
                     }
@@ -212,12 +212,12 @@ namespace DorvaTra.Connector.Core.Services
                     // Parent sync-log entries are renamed on an exact key match only. Composite
                     // keys are rewritten only for child tables.
                     string updateSyncLogSql = "UPDATE DorvaTraSync SET row_id_string = @newId WHERE table_name = @tableName AND row_id_string = @oldId";
-                    using (var cmdOff = new MySqlCommand(updateSyncLogSql, mysqlConn, mysqlTrans))
+                    using (var cmd = new MySqlCommand(updateSyncLogSql, mysqlConn, mysqlTrans))
                     {
-                        cmdOff.Parameters.AddWithValue("@newId", newId);
-                        cmdOff.Parameters.AddWithValue("@oldId", oldId);
-                        cmdOff.Parameters.AddWithValue("@tableName", tableName);
-                        await cmdOff.ExecuteNonQueryAsync();
+                        cmd.Parameters.AddWithValue("@newId", newId);
+                        cmd.Parameters.AddWithValue("@oldId", oldId);
+                        cmd.Parameters.AddWithValue("@tableName", tableName);
+                        await cmd.ExecuteNonQueryAsync();
                     }
 
                     await mysqlTrans.CommitAsync();

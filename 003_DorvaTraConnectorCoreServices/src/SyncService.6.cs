@@ -317,7 +317,7 @@ namespace DorvaTra.Connector.Core.Services
                 return DBNull.Value;
             
             if (mysqlValue is DateTime dt)
-                return dt < System.Data.SqlTypes.SqlDateTime.MinValue.Value ? DBNull.Value : (object)dt;
+                return dt < System.Data.SqlTypes.SqlDateTime.MinValue.Value ? DBNull.Value : dt;
             
             if (mysqlValue is string sDate)
             {
@@ -329,7 +329,7 @@ namespace DorvaTra.Connector.Core.Services
                 string[] formats = { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd", "dd/MM/yyyy HH:mm:ss", "dd/MM/yyyy" };
                 if (DateTime.TryParseExact(sDate, formats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedDate))
                 {
-                    return parsedDate < System.Data.SqlTypes.SqlDateTime.MinValue.Value ? (object)DBNull.Value : parsedDate;
+                    return parsedDate < System.Data.SqlTypes.SqlDateTime.MinValue.Value ? DBNull.Value : parsedDate;
                 }
             }
             

@@ -34,7 +34,7 @@ public partial class SyncService
         var log = logger ?? _logger;
 
         // Determine logo path dynamically if mssqlConn is provided
-        var declaredLogoPath = (string?)null;
+        string? declaredLogoPath = null;
         // The logo path from DefSte is only a hint; the query returns no row when the table or
         // column is missing, and any error falls back to resolving without it.
         if (mssqlConn != null && mssqlConn.State == System.Data.ConnectionState.Open)
@@ -159,11 +159,11 @@ public partial class SyncService
         }
 
         var createSql = new StringBuilder($"CREATE TABLE `{tableNameTarget}` (`id` INT AUTO_INCREMENT PRIMARY KEY, ");
-        foreach (var kpv in configData)
+        foreach (var pair in configData)
         {
             // Every setting becomes its own VARCHAR(50) column, and the insert below truncates
             // values to the same limit.
-            createSql.Append($"`{kpv.Key}` VARCHAR(50) NULL, ");
+            createSql.Append($"`{pair.Key}` VARCHAR(50) NULL, ");
         }
         // Removes the trailing ", " left by the loop; configData is known to be non-empty here.
         createSql.Length -= 2;
@@ -181,13 +181,13 @@ public partial class SyncService
         var parameters = new List<MySqlParameter>();
 
         int param_index = 0;
-        foreach (var kpv in configData)
+        foreach (var pair in configData)
         {
-            insertSql.Append($"`{kpv.Key}`,");
+            insertSql.Append($"`{pair.Key}`,");
             valuesSql.Append($"@p{param_index},");
             // A value is cut to its first 50 characters so that it fits the VARCHAR(50) column,
             // for example a 72-character value keeps 50.
-            parameters.Add(new MySqlParameter($"@p{param_index}", kpv.Value.Length > 50 ? kpv.Value.Substring(0, 50) : kpv.Value));
+            parameters.Add(new MySqlParameter($"@p{param_index}", pair.Value.Length > 50 ? pair.Value.Substring(0, 50) : pair.Value));
             param_index++;
         }
         // Removes the trailing comma from both the column list and the placeholder list.

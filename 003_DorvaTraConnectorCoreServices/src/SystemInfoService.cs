@@ -185,7 +185,7 @@ public class SystemInfoService
     {
         try
         {
-            string? batgestPath = null;
+            string? batigestPath = null;
 
             // 1. Rechercher dans la Base de Registre (clés BTGCNCT enregistrées par le Connecteur Sage/Batigest)
             string hklmKey = @"SOFTWARE\Sage\BTGCNCT";
@@ -201,17 +201,17 @@ public class SystemInfoService
                         var val = reg.GetValue("CheminExe") as string;
                         if (!string.IsNullOrEmpty(val))
                         {
-                            if (File.Exists(val)) batgestPath = Path.GetDirectoryName(val);
-                            else if (Directory.Exists(val)) batgestPath = val;
-                            else batgestPath = val;
+                            if (File.Exists(val)) batigestPath = Path.GetDirectoryName(val);
+                            else if (Directory.Exists(val)) batigestPath = val;
+                            else batigestPath = val;
                         }
                     }
                 }
             }
 
-            if (!string.IsNullOrEmpty(batgestPath) && Directory.Exists(batgestPath))
+            if (!string.IsNullOrEmpty(batigestPath) && Directory.Exists(batigestPath))
             {
-                string batDatFile = Path.Combine(batgestPath, "Batig.dat");
+                string batDatFile = Path.Combine(batigestPath, "Batig.dat");
                 if (File.Exists(batDatFile))
                 {
                     var lines = await File.ReadAllLinesAsync(batDatFile);

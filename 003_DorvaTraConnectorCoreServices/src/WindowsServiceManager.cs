@@ -27,7 +27,7 @@ public class WindowsServiceManager
         try
         {
             using var controller = new ServiceController(ServiceName);
-            return (ServiceStatus)(int)controller.Status;
+            return (ServiceStatus)controller.Status;
         }
         catch (Exception ex) when (ex is InvalidOperationException or PlatformNotSupportedException)
         {
