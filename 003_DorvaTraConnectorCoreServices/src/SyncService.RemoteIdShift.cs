@@ -14,7 +14,7 @@ using static System.Net.Mime.MediaTypeNames;
 namespace DorvaTra.Connector.Core.Services
 {
     /// <summary>
-    /// Executes bidirectional synchronization between MSSQL (MinoNex) and MySQL (DorvaTra).
+    /// Executes bidirectional synchronization between MSSQL (Batigest) and MySQL (DorvaTra).
     /// </summary>
     public partial class SyncService
     {
