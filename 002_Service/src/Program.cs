@@ -66,7 +66,7 @@ public class Program
             var host = Host.CreateDefaultBuilder(args)
                 .UseWindowsService(options =>
                 {
-                    options.ServiceName = "DorvaTraService";
+                    options.ServiceName = WindowsServiceManager.ServiceName;
                 })
                 .UseSerilog()
                 .ConfigureServices(services => AjouterServices(services, configService))

@@ -117,9 +117,9 @@ public class Worker : BackgroundService
             // This UUID only feeds the observability scope. Each company reads the UUID again
             // inside the loop, and that later value is the one used for authorisation and images.
             machineUuid = await _systemInfoService.GetMachineUuidAsync();
-            var tailleDossier = await _systemInfoService.GetDeviceNameAsync();
+            var deviceName = await _systemInfoService.GetDeviceNameAsync();
             Observability.AppliquerPorteeGlobale(
-                "connector_service", ConnectorVersion, machineUuid, tailleDossier, _settings);
+                Observability.PlateformeService, ConnectorVersion, machineUuid, deviceName, _settings);
             // Constat de licence au démarrage : le reader met en cache le fichier de licence Sage,
             // ce qui alimente immédiatement l'affichage des modules (ModeChantier, SAV, ChantierAvancé...)
             // dans le gestionnaire, sans attendre le premier cycle de synchronisation MSSQL.
@@ -603,7 +603,7 @@ public class Worker : BackgroundService
 
                                 // Passe 2 — MSSQL → MySQL. Elle renvoie les tables et codes modifiés,
                                 // utilisés pour la remontée des images.
-                                var mssqlMySyncOutcome = await _syncService.ExecuteMssqlToMysqlSyncAsync(mssqlConnection, mysqlConnection, company.SyncToken, dbConfig);
+                                var mssqlToMysqlOutcome = await _syncService.ExecuteMssqlToMysqlSyncAsync(mssqlConnection, mysqlConnection, company.SyncToken, dbConfig);
 
                                 // Remontée des images. L'échec reste non bloquant pour le métier.
                                 try
@@ -614,8 +614,8 @@ public class Worker : BackgroundService
                                         mssqlConnection,
                                         company,
                                         machineUuid,
-                                        mssqlMySyncOutcome.ChangedTables,
-                                        mssqlMySyncOutcome.ChangedElementCodes,
+                                        mssqlToMysqlOutcome.ChangedTables,
+                                        mssqlToMysqlOutcome.ChangedElementCodes,
                                         stoppingToken);
                                     if (imageReport.HasActivity)
                                     {
