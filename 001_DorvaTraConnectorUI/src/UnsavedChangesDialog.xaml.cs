@@ -2,6 +2,7 @@
  * A two-button modal: Save sets DialogResult to true and Close sets it to false, and the caller
  * acts on that value.
  */
+using System.Windows;
 using Wpf.Ui.Controls;
 
 namespace DorvaTra.Connector.UI
