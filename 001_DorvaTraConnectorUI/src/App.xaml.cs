@@ -132,7 +132,7 @@ public partial class App : Application
                 var deviceName = await sysInfo.GetDeviceNameAsync();
                 var uuid = await sysInfo.GetMachineUuidAsync();
                 Observability.AppliquerPorteeGlobale(
-                    "connector_ui", ConnectorVersion, uuid, deviceName, settings);
+                    Observability.PlateformeInterface, ConnectorVersion, uuid, deviceName, settings);
                 // Company tags are applied only when exactly one company is configured, at index
                 // 0; with zero or several companies only the global scope is set.
                 if (settings.Companies.Count == 1)

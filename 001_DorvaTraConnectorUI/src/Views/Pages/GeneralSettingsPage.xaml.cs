@@ -14,7 +14,7 @@ namespace DorvaTra.Connector.UI.Views.Pages
         {
             InitializeComponent();
             // On récupère le ViewModel depuis la fenêtre MainWindow
-            this.DataContext = ((FrameworkElement)Application.Current.MainWindow).DataContext;
+            this.DataContext = Application.Current.MainWindow.DataContext;
         }
         
         private void BtnTestSentry_Click(object sender, RoutedEventArgs e)
